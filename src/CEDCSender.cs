@@ -245,7 +245,7 @@ namespace COMClasse
 namespace CommonServiceLocator.WindsorAdapter
 {
 	using Castle.Windsor;
-	using Microsoft.Practices.ServiceLocation;
+	using CommonServiceLocator;
 	using System.Collections.Generic;
 
 	public class WindsorServiceLocator : ServiceLocatorImplBase
