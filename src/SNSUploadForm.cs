@@ -12,7 +12,12 @@ namespace EDCSender
 	/// </summary>
 	public class SNSUploadForm : Form
 	{
-		public const string SNS_KEY = "SNS";
+		/// <summary>
+		/// The key beside the Resources key that holds each service's upload address, as a value
+		/// named like base.share.
+		/// </summary>
+		public static readonly string s_sSNSKey = LocalConfigurationManager.edcResourceKey.Substring(0,
+			LocalConfigurationManager.edcResourceKey.LastIndexOf('\\') + 1) + "SNS";
 
 		public volatile bool m_bCancel;
 
@@ -107,10 +112,7 @@ namespace EDCSender
 			int i = 0;
 			try
 			{
-				// The address of each service is a value of the SNS key beside the Resources key.
-				string sKey = LocalConfigurationManager.edcResourceKey;
-				sKey = sKey.Substring(0, sKey.LastIndexOf('\\') + 1) + SNS_KEY;
-				string sUrl = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(sKey).GetValue(m_sShare).ToString();
+				string sUrl = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(s_sSNSKey).GetValue(m_sShare).ToString();
 				using(WebClient wc = new WebClient())
 				{
 					for(; (i < m_sFiles.Length) && !m_bCancel; i++)

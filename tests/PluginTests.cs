@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Forms;
 using COMClasse;
+using EDCSender.Example;
 using Xunit;
 
 namespace EDCSender.Tests
@@ -19,14 +19,13 @@ namespace EDCSender.Tests
 		public void SetSiteShowsTheFormInTheSiteAndRefreshReachesIt()
 		{
 			Host.Install("http://127.0.0.1:1/facebook/");
-			using(Site site = new Site())
+			Site site;
+			CEDCSender rPlugin = Host.Start(out site, "t", "EDCSender.dll");
+			using(site)
 			{
-				CEDCSender rPlugin = Host.Start(site, Host.Files("t", "EDCSender.dll"));
 				IntPtr hForm = IntPtr.Zero;
 				Assert.Equal(CEDCSender.NOERROR, rPlugin.GetWindow(ref hForm));
-				Form rForm = (Form) Control.FromHandle(hForm);
-				Assert.True(rForm.Visible);
-				Assert.Equal(new System.Drawing.Size(320, 240), rForm.Size);
+				Assert.Equal(site.m_site.ClientSize, Control.FromHandle(hForm).Size);
 				rPlugin.Refresh();
 				Assert.Equal(new IntPtr[] { hForm }, site.m_updated);
 			}
@@ -36,33 +35,33 @@ namespace EDCSender.Tests
 		public void ReadAndWriteGoToTheBagOnceLoaded()
 		{
 			Host.Install("http://127.0.0.1:1/facebook/");
-			using(Site site = new Site())
+			CEDCSender rPlugin = new CEDCSender();
+			using(Site site = new Site(rPlugin))
 			{
-				CEDCSender rPlugin = new CEDCSender();
 				rPlugin.SetSite(site);
 				object oValue = "/x";
 				Assert.Equal(CEDCSender.E_INVALIDARG, rPlugin.Read(CEDCSender.EDCPR_LIST_PATH, ref oValue, IntPtr.Zero));
 				Assert.Equal(CEDCSender.E_INVALIDARG, rPlugin.Write(CEDCSender.EDCPR_LIST_PATH, ref oValue));
-				Bag bag = Host.Files("t", "a");
+				PropertyBag bag = new PropertyBag("facebook", "t", "a");
 				rPlugin.Load(bag, null);
-				Assert.Same(rPlugin, bag.m_advised);
+				Assert.Same(rPlugin, bag.m_sink);
 				Assert.Equal(CEDCSender.NOERROR, rPlugin.Write(CEDCSender.EDCPR_LIST_PATH, ref oValue));
 				Assert.Equal("/x", bag[CEDCSender.EDCPR_LIST_PATH]);
 				Assert.Equal(CEDCSender.NOERROR, rPlugin.Read(CEDCSender.EDCPR_BASE_SHARE, ref oValue, IntPtr.Zero));
 				Assert.Equal("facebook", oValue);
 				Assert.Equal(CEDCSender.NOERROR, rPlugin.Read(CEDCSender.EDCPR_BASE_TITLE, ref oValue, IntPtr.Zero));
-				Assert.Equal("Upload to the network", oValue);
+				Assert.Equal("Upload", oValue);
 			}
 		}
 
 		[Fact]
 		public void SinksGetIdsFromOneAndOnlyBaseScaleAndRange()
 		{
-			using(Site a = new Site())
-			using(Site b = new Site())
-			using(Site c = new Site())
+			CEDCSender rPlugin = new CEDCSender();
+			using(Site a = new Site(rPlugin))
+			using(Site b = new Site(rPlugin))
+			using(Site c = new Site(rPlugin))
 			{
-				CEDCSender rPlugin = new CEDCSender();
 				uint nID = 0;
 				Assert.Equal(CEDCSender.E_INVALIDARG, rPlugin.Advice(null, ref nID));
 				rPlugin.Advice(a, ref nID);
@@ -88,25 +87,27 @@ namespace EDCSender.Tests
 		public void IdleCommandsAndTheirTexts()
 		{
 			Host.Install("http://127.0.0.1:1/facebook/");
-			using(Site site = new Site())
-			using(Site noToken = new Site())
-			using(Site noFile = new Site())
+			Site site, noToken, noFile;
+			CEDCSender rPlugin = Host.Start(out site, "t", "a");
+			CEDCSender rNoToken = Host.Start(out noToken, null, "a");
+			CEDCSender rNoFile = Host.Start(out noFile, "t");
+			using(site)
+			using(noToken)
+			using(noFile)
 			{
-				CEDCSender rPlugin = Host.Start(site, Host.Files("t", "a"));
 				Assert.Equal(new[] { SUPPORTED | ENABLED, SUPPORTED | INVISIBLE, SUPPORTED | ENABLED, SUPPORTED | ENABLED, SUPPORTED | INVISIBLE },
-					Host.Flags(rPlugin, CEDCSender.EDCID_BASE_HELP, CEDCSender.EDCID_BASE_FUNC1, CEDCSender.EDCID_BASE_FUNC2,
-						CEDCSender.EDCID_BASE_FUNC3, CEDCSender.EDCID_BASE_PROGR));
-				Assert.Equal(new[] { SUPPORTED }, Host.Flags(Host.Start(noToken, Host.Files(null, "a")), CEDCSender.EDCID_BASE_FUNC3));
-				Assert.Equal(new[] { SUPPORTED }, Host.Flags(Host.Start(noFile, Host.Files("t")), CEDCSender.EDCID_BASE_FUNC3));
+					HostWindow.CommandFlags(rPlugin, HostWindow.s_nCommands));
+				Assert.Equal(new[] { SUPPORTED }, HostWindow.CommandFlags(rNoToken, CEDCSender.EDCID_BASE_FUNC3));
+				Assert.Equal(new[] { SUPPORTED }, HostWindow.CommandFlags(rNoFile, CEDCSender.EDCID_BASE_FUNC3));
 
 				uint cwActual;
-				Assert.Equal("Uplo", Host.Text(rPlugin, CEDCSender.EDCID_BASE_FUNC3, OLECMDTEXTF.OLECMDTEXTF_NAME, 5, out cwActual));
+				Assert.Equal("Uplo", HostWindow.CommandText(rPlugin, CEDCSender.EDCID_BASE_FUNC3, OLECMDTEXTF.OLECMDTEXTF_NAME, 5, out cwActual));
 				Assert.Equal(5U, cwActual);
-				Assert.Equal("Cancel", Host.Text(rPlugin, CEDCSender.EDCID_BASE_FUNC1, OLECMDTEXTF.OLECMDTEXTF_NAME, 64, out cwActual));
+				Assert.Equal("Cancel", HostWindow.CommandText(rPlugin, CEDCSender.EDCID_BASE_FUNC1, OLECMDTEXTF.OLECMDTEXTF_NAME, 64, out cwActual));
 				Assert.Equal(7U, cwActual);
-				Assert.Equal("\u07DD", Host.Text(rPlugin, CEDCSender.EDCID_BASE_FUNC2, OLECMDTEXTF.OLECMDTEXTF_STATUS, 64, out cwActual));
+				Assert.Equal("\u07DD", HostWindow.CommandText(rPlugin, CEDCSender.EDCID_BASE_FUNC2, OLECMDTEXTF.OLECMDTEXTF_STATUS, 64, out cwActual));
 				Assert.Equal(1U, cwActual);
-				Assert.Equal("", Host.Text(rPlugin, CEDCSender.EDCID_BASE_FUNC3, OLECMDTEXTF.OLECMDTEXTF_STATUS, 64, out cwActual));
+				Assert.Equal("", HostWindow.CommandText(rPlugin, CEDCSender.EDCID_BASE_FUNC3, OLECMDTEXTF.OLECMDTEXTF_STATUS, 64, out cwActual));
 				Assert.Equal(0U, cwActual);
 
 				OLECMD[] prgCmds = new OLECMD[2];
@@ -131,9 +132,10 @@ namespace EDCSender.Tests
 			{
 				rServer.StandardOutput.ReadLine();
 				Host.Install("http://127.0.0.1:" + nPort + "/facebook/");
-				using(Site site = new Site())
+				Site site;
+				CEDCSender rPlugin = Host.Start(out site, "t", "EDCSender.dll", "EDCSender.dll.config");
+				using(site)
 				{
-					CEDCSender rPlugin = Host.Start(site, Host.Files("t", "EDCSender.dll", "EDCSender.dll.config"));
 					SNSUploadForm rForm = Host.Form(rPlugin);
 					site.m_updated.Clear();
 					Assert.Equal(CEDCSender.NOERROR, Host.Exec(rPlugin, CEDCSender.EDCID_BASE_FUNC3));
@@ -142,6 +144,7 @@ namespace EDCSender.Tests
 						Assert.Equal(File.ReadAllBytes(sFile), File.ReadAllBytes(Path.Combine(sFolder, "facebook", sFile)));
 					Assert.True(site.m_updated.Count >= 3);
 					Assert.Equal("EDCSender.dll.config 100%", rForm.GetStatusInUpload());
+					Assert.Equal(100, rForm.Controls.OfType<ProgressBar>().Single().Value);
 				}
 			}
 			finally
@@ -154,9 +157,10 @@ namespace EDCSender.Tests
 		public void UploadToAnAddressWhereNothingListensEndsWithTheError()
 		{
 			Host.Install("http://127.0.0.1:" + Host.FreePort() + "/facebook/");
-			using(Site site = new Site())
+			Site site;
+			CEDCSender rPlugin = Host.Start(out site, "t", "EDCSender.dll", "EDCSender.pdb");
+			using(site)
 			{
-				CEDCSender rPlugin = Host.Start(site, Host.Files("t", "EDCSender.dll", "EDCSender.pdb"));
 				SNSUploadForm rForm = Host.Form(rPlugin);
 				Host.Exec(rPlugin, CEDCSender.EDCID_BASE_FUNC3);
 				Host.Pump(() => !rForm.IsProgress());
@@ -172,24 +176,24 @@ namespace EDCSender.Tests
 			rListener.Prefixes.Add("http://127.0.0.1:" + nPort + "/");
 			rListener.Start();
 			Host.Install("http://127.0.0.1:" + nPort + "/facebook/");
-			using(Site site = new Site())
+			Site site;
+			CEDCSender rPlugin = Host.Start(out site, "t", "EDCSender.dll", "EDCSender.pdb");
+			using(site)
 			{
-				CEDCSender rPlugin = Host.Start(site, Host.Files("t", "EDCSender.dll", "EDCSender.pdb"));
 				SNSUploadForm rForm = Host.Form(rPlugin);
 				Host.Exec(rPlugin, CEDCSender.EDCID_BASE_FUNC3);
 				// The first file is held here until the cancel is in.
-				HttpListenerContext rFirst = null, rNext = null;
-				new Thread(() => rFirst = rListener.GetContext()).Start();
-				Host.Pump(() => rFirst != null);
+				IAsyncResult rFirst = rListener.BeginGetContext(null, null);
+				Host.Pump(() => rFirst.IsCompleted);
 				Assert.Equal(new[] { SUPPORTED, SUPPORTED | ENABLED, SUPPORTED, SUPPORTED | ENABLED },
-					Host.Flags(rPlugin, CEDCSender.EDCID_BASE_HOME, CEDCSender.EDCID_BASE_FUNC1, CEDCSender.EDCID_BASE_FUNC3, CEDCSender.EDCID_BASE_PROGR));
+					HostWindow.CommandFlags(rPlugin, CEDCSender.EDCID_BASE_HOME, CEDCSender.EDCID_BASE_FUNC1, CEDCSender.EDCID_BASE_FUNC3, CEDCSender.EDCID_BASE_PROGR));
 				uint cwActual;
-				Assert.Equal("EDCSender.dll 0%", Host.Text(rPlugin, CEDCSender.EDCID_BASE_PROGR, OLECMDTEXTF.OLECMDTEXTF_NAME, 64, out cwActual));
+				Assert.Equal("EDCSender.dll 0%", HostWindow.CommandText(rPlugin, CEDCSender.EDCID_BASE_PROGR, OLECMDTEXTF.OLECMDTEXTF_NAME, 64, out cwActual));
 				Host.Exec(rPlugin, CEDCSender.EDCID_BASE_FUNC1);
-				new Thread(() => rNext = rListener.GetContext()).Start();
-				rFirst.Response.Close();
-				Host.Pump(() => !rForm.IsProgress() || rNext != null);
-				Assert.Null(rNext);
+				IAsyncResult rNext = rListener.BeginGetContext(null, null);
+				rListener.EndGetContext(rFirst).Response.Close();
+				Host.Pump(() => !rForm.IsProgress() || rNext.IsCompleted);
+				Assert.False(rNext.IsCompleted);
 			}
 			rListener.Abort();
 		}

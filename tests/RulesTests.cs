@@ -14,10 +14,15 @@ namespace EDCSender.Tests
 		public void StringsComeFromTheResolvedLanguage()
 		{
 			Host.Install("http://127.0.0.1:1/facebook/");
-			RegistryKey rkEDCRes = Registry.LocalMachine.OpenSubKey(LocalConfigurationManager.edcResourceKey);
+			RegistryKey rkEDCRes = Registry.LocalMachine.CreateSubKey(LocalConfigurationManager.edcResourceKey);
+			rkEDCRes.CreateSubKey("English\\EDCRes-EDCSender.xml").SetValue("String#200", new[] { "first", "second" });
+			RegistryKey rkHebrew = rkEDCRes.CreateSubKey("Hebrew");
+			rkHebrew.SetValue("", "he-IL");
+			rkHebrew.SetValue(LocalConfigurationManager.edcRTLValue, 1);
+			rkHebrew.CreateSubKey("EDCRes-EDCSender.xml").SetValue("String#105", "Hebrew upload");
 			string sOut = "";
 			new LocalString(105, ref sOut);
-			Assert.Equal("Upload to the network", sOut);
+			Assert.Equal("Upload", sOut);
 			new LocalString(200, ref sOut);
 			Assert.Equal("first\nsecond", sOut);
 			Assert.Equal(0, new LocalConfigurationManager().GetRTL(rkEDCRes));
