@@ -210,6 +210,7 @@ namespace EDCSender.Example
 			Form form = (Form) Control.FromHandle(hWnd);
 			form.TopLevel = false;
 			form.Parent = host.m_site;
+			// Mono hides a form whose TopLevel is turned off, so it is shown again in the site.
 			form.Show();
 			plugin.Load(bag, null);
 			host.UpdateCommands();
