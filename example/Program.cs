@@ -178,12 +178,14 @@ namespace EDCSender.Example
 		/// </summary>
 		public static void Install(string sFolder, string sShare, string sAddress)
 		{
-			XPathNavigator nav = new XPathDocument(Path.Combine(sFolder, "EDCRes-EDCSender.xml")).CreateNavigator().SelectSingleNode("/EDCRes");
+			// The data file is named like the module's subkey under each language.
+			string sModule = new LocalConfigurationManager().m_sModuleName;
+			XPathNavigator nav = new XPathDocument(Path.Combine(sFolder, sModule)).CreateNavigator().SelectSingleNode("/EDCRes");
 			string sLang = nav.GetAttribute("language", "");
 			string sCode = nav.GetAttribute("code", "");
 			using(RegistryKey rk = Registry.LocalMachine.CreateSubKey(LocalConfigurationManager.edcResourceKey))
 			using(RegistryKey rkLang = rk.CreateSubKey(sLang))
-			using(RegistryKey rkXml = rkLang.CreateSubKey(new LocalConfigurationManager().m_sModuleName))
+			using(RegistryKey rkXml = rkLang.CreateSubKey(sModule))
 			{
 				rk.SetValue(LocalConfigurationManager.edcLangValue, sLang);
 				rk.SetValue(LocalConfigurationManager.edcLangCodeValue, sCode);
