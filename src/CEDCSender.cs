@@ -96,7 +96,7 @@ namespace EDCSender
 							string[] xmlSub = rkEDCRes.GetSubKeyNames();
 							foreach (string s in xmlSub)
 							{
-								var rkSub = rkEDCRes.OpenSubKey(s);
+								using(var rkSub = rkEDCRes.OpenSubKey(s))
 								// Each language subkey stores its code as its default value. The
 								// first preferred code that matches wins, and the subkey name
 								// becomes the language name used in later registry paths.
@@ -144,6 +144,7 @@ namespace EDCSender
 			{
 				var rkLang = rkEDCRes.OpenSubKey(s_lang);
 				n_value = Convert.ToInt32(rkLang.GetValue(edcRTLValue));
+				rkLang.Close();
 			}
 			return n_value;
 		}
@@ -160,6 +161,7 @@ namespace EDCSender
 			{
 				var rkEDCRes = rkRoot.OpenSubKey(edcResourceKey);
 				GetCurrentLanguage(ref s_value, rkEDCRes);
+				rkEDCRes.Close();
 			}
 			else
 			{
@@ -175,6 +177,7 @@ namespace EDCSender
 
 			var rkVal = rkRoot.OpenSubKey(s_path);
 			Object c_value = rkVal.GetValue(s_id);
+			rkVal.Close();
 			string s_read = c_value as string;
 			string[] s_reads;
 			// Values of any other type leave s_out untouched and return false.
@@ -459,9 +462,8 @@ namespace EDCSender
 				{
 					nMax = Key.Max();
 				}
-				// pdwID is neither read nor written, so the caller does not learn the id that was
-				// assigned.
-				m_even.Add(++nMax, pNotify);
+				// The id is handed back in pdwID, for the caller's Detach.
+				m_even.Add(pdwID = ++nMax, pNotify);
 			}
 
 			return NOERROR;
@@ -604,10 +606,12 @@ namespace EDCSender
 			if (m_site != null)
 			{
 				Marshal.ReleaseComObject(m_site);
+				m_site = null;
 			}
 			if (m_form != null)
 			{
 				m_form.Dispose();
+				m_form = null;
 				this.Detach(0);
 			}
 
@@ -743,6 +747,8 @@ namespace EDCSender
 					default:
 						ctext.cwActual = 0;
 						ctext.rgwz = '\0';
+						Marshal.WriteInt32((IntPtr)((long)pCmdText + (int) Marshal.OffsetOf(typeof(OLECMDTEXT), "cwActual")), (int) ctext.cwActual);
+						Marshal.WriteInt16((IntPtr)((long)pCmdText + (int) Marshal.OffsetOf(typeof(OLECMDTEXT), "rgwz")), ctext.rgwz);
 						break;
 					}
 				}
@@ -816,15 +822,16 @@ namespace EDCSender
 				object sHelp;
 				if(m_form != null)
 				{
-					// The help file sits in a folder named after the form's language, such as
-					// English\EDCHelp.chm. The topic is a fixed anchor.
+					// The help file sits beside this module in a folder named after the form's
+					// language, such as English\EDCHelp.chm. The topic is a fixed anchor.
 					sHelp = "sns.htm#BABBCJGF";
 					string sLang = m_form.GetLang();
 					if(sLang == null || sLang.Length == 0)
 					{
 						sLang = "English";
 					}
-					Help.ShowHelp(m_form, sLang +"\\EDCHelp.chm",
+					Help.ShowHelp(m_form, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(
+						typeof(CEDCSender).Assembly.Location), sLang +"\\EDCHelp.chm"),
 						HelpNavigator.Topic, sHelp); 
 				}
 				break;

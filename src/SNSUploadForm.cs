@@ -46,7 +46,8 @@ namespace EDCSender
 			Controls.Add(m_progress);
 			Controls.Add(m_status);
 			LocalConfigurationManager lcm = new LocalConfigurationManager();
-			RightToLeft = (lcm.GetRTL(ResourceKey()) > 0) ? RightToLeft.Yes : RightToLeft.No;
+			using(Microsoft.Win32.RegistryKey rkEDCRes = ResourceKey())
+				RightToLeft = (lcm.GetRTL(rkEDCRes) > 0) ? RightToLeft.Yes : RightToLeft.No;
 		}
 
 		public void SetType()
@@ -102,7 +103,8 @@ namespace EDCSender
 		public string GetLang()
 		{
 			string sLang = "English";
-			new LocalConfigurationManager().GetCurrentLanguage(ref sLang, ResourceKey());
+			using(Microsoft.Win32.RegistryKey rkEDCRes = ResourceKey())
+				new LocalConfigurationManager().GetCurrentLanguage(ref sLang, rkEDCRes);
 			return sLang;
 		}
 

@@ -65,10 +65,12 @@ namespace EDCSender.Tests
 				uint nID = 0;
 				Assert.Equal(CEDCSender.E_INVALIDARG, rPlugin.Advice(null, ref nID));
 				rPlugin.Advice(a, ref nID);
+				Assert.Equal(1U, nID);
 				rPlugin.Advice(b, ref nID);
-				rPlugin.Detach(2);
+				rPlugin.Detach(nID);
 				rPlugin.Advice(c, ref nID);
-				rPlugin.Detach(2);
+				Assert.Equal(2U, nID);
+				rPlugin.Detach(nID);
 				object oValue = 1;
 				rPlugin.OnChange(CEDCSender.GUID_EDCPBase, CEDCSender.EDCPR_BASE_SCALE, ref oValue);
 				rPlugin.OnChange(CEDCSender.GUID_EDCPBase, CEDCSender.EDCPR_BASE_STYLE, ref oValue);
