@@ -93,8 +93,8 @@ namespace EDCSender
 					    string sTmpLang = sB.Substring(iHit, iStart-iHit);
 					    if(sTmpLang.Length > 0)
 					    {
-							string[] xmlSub = rkEDCRes.GetSubKeyNames();
-							foreach (string s in xmlSub)
+							string[] sLangKeys = rkEDCRes.GetSubKeyNames();
+							foreach (string s in sLangKeys)
 							{
 								using(var rkSub = rkEDCRes.OpenSubKey(s))
 								// Each language subkey stores its code as its default value. The
@@ -457,10 +457,10 @@ namespace EDCSender
 				// 0. 0 is reserved for Detach to mean "all". After the highest id is removed, its
 				// value can be handed out again.
 				uint nMax = 0;
-				Dictionary<uint, object>.KeyCollection Key = m_even.Keys;
-				if (Key.Count != 0)
+				Dictionary<uint, object>.KeyCollection rKeys = m_even.Keys;
+				if (rKeys.Count != 0)
 				{
-					nMax = Key.Max();
+					nMax = rKeys.Max();
 				}
 				// The id is handed back in pdwID, for the caller's Detach.
 				m_even.Add(pdwID = ++nMax, pNotify);
@@ -678,9 +678,9 @@ namespace EDCSender
 				if(ctext.cmdtextf == OLECMDTEXTF.OLECMDTEXTF_STATUS)
 				{
 					// Offsets are in bytes, and each UTF-16 character takes 2 bytes.
-					int wotR = (int) Marshal.OffsetOf(
+					int nTextOffset = (int) Marshal.OffsetOf(
 						typeof(OLECMDTEXT), "rgwz");
-					int wotA = (int) Marshal.OffsetOf(
+					int nActualOffset = (int) Marshal.OffsetOf(
 						typeof(OLECMDTEXT), "cwActual");
 						
 					char[] cOut; int nOutL = 0;
@@ -695,8 +695,8 @@ namespace EDCSender
 					{
 						cOut = ('\0'.ToString()).ToCharArray();
 					}
-					Marshal.Copy(cOut, 0, (IntPtr)((long)pCmdText + wotR), 1);
-					Marshal.WriteInt32((IntPtr)((long)pCmdText + wotA), nOutL);
+					Marshal.Copy(cOut, 0, (IntPtr)((long)pCmdText + nTextOffset), 1);
+					Marshal.WriteInt32((IntPtr)((long)pCmdText + nActualOffset), nOutL);
 				}
 				else // NAME
 				{
@@ -729,9 +729,9 @@ namespace EDCSender
 							  sBase = m_form.GetStatusInUpload();
 						}
 						char[] cOut = sBase.ToCharArray();
-						int wotR = (int) Marshal.OffsetOf(
+						int nTextOffset = (int) Marshal.OffsetOf(
 						typeof(OLECMDTEXT), "rgwz");
-					int wotA = (int) Marshal.OffsetOf(
+					int nActualOffset = (int) Marshal.OffsetOf(
 						typeof(OLECMDTEXT), "cwActual");
 						
 						// The text is cut to leave room for the terminator. With cwBuf 10 and 15
@@ -739,9 +739,9 @@ namespace EDCSender
 						// counts the NUL.
 						int nOutL =
 						Math.Min((int)ctext.cwBuf - 1, cOut.Length);
-                      	Marshal.Copy(cOut, 0, (IntPtr)((long)pCmdText + wotR), nOutL);
-                      	Marshal.WriteInt16((IntPtr)((long)pCmdText + wotR + nOutL*2), (char)'\0');
-                      	Marshal.WriteInt32((IntPtr)((long)pCmdText + wotA), nOutL + 1);
+                      	Marshal.Copy(cOut, 0, (IntPtr)((long)pCmdText + nTextOffset), nOutL);
+                      	Marshal.WriteInt16((IntPtr)((long)pCmdText + nTextOffset + nOutL*2), (char)'\0');
+                      	Marshal.WriteInt32((IntPtr)((long)pCmdText + nActualOffset), nOutL + 1);
 					}
 					break;
 					default:
