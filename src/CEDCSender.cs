@@ -70,15 +70,13 @@ namespace EDCSender
 		public void GetCurrentLanguage(ref string s_lang, Microsoft.Win32.RegistryKey rkEDCRes)
 		{
 			s_lang = "English";
-			string sB = "\0";
-			sB = sB.PadRight(EDCSender.LocalConfigurationManager.MAX_LANGS, '\0');
+			string sB = new string('\0', MAX_LANGS);
 			
 			try
 			{
 				// SSMUI_CHAR_LANGS is passed as the flags. The buffer is MAX_LANGS characters, all
 				// NUL, so it holds no entries unless the call fills it.
-				uint n = (uint)SSMUI_CHAR_LANGS;
-				uint nBuff = EDCSender.LocalConfigurationManager.GetPreferredUILanguagesListW(n, sB);
+				uint nBuff = GetPreferredUILanguagesListW(SSMUI_CHAR_LANGS, sB);
 				if (nBuff != 0)
 				{
 		    		int iStart = -1;
@@ -392,8 +390,8 @@ namespace EDCSender
 						IEDCNotify rP = (IEDCNotify) rC.ElementAt(i);
 						if(rP != null)
 						{
-							IntPtr hSite = (IntPtr) m_form.Handle;
-							object ObjV = (object) null;
+							IntPtr hSite = m_form.Handle;
+							object ObjV = null;
 							rP.OnNotify(hSite, EDCNT_UPDATED, ref ObjV);
 						}
 					}
@@ -664,7 +662,7 @@ namespace EDCSender
 			IntPtr pCmdText
 			)
 		{
-			if( (IntPtr)pCmdText != IntPtr.Zero )
+			if( pCmdText != IntPtr.Zero )
 			{
 				OLECMDTEXT ctext = (OLECMDTEXT)
 				  Marshal.PtrToStructure(pCmdText, typeof(OLECMDTEXT));
@@ -695,8 +693,8 @@ namespace EDCSender
 					{
 						cOut = ('\0'.ToString()).ToCharArray();
 					}
-					Marshal.Copy(cOut, 0, (IntPtr)((long)pCmdText + nTextOffset), 1);
-					Marshal.WriteInt32((IntPtr)((long)pCmdText + nActualOffset), nOutL);
+					Marshal.Copy(cOut, 0, pCmdText + nTextOffset, 1);
+					Marshal.WriteInt32(pCmdText + nActualOffset, nOutL);
 				}
 				else // NAME
 				{
@@ -730,25 +728,25 @@ namespace EDCSender
 						}
 						char[] cOut = sBase.ToCharArray();
 						int nTextOffset = (int) Marshal.OffsetOf(
-						typeof(OLECMDTEXT), "rgwz");
-					int nActualOffset = (int) Marshal.OffsetOf(
-						typeof(OLECMDTEXT), "cwActual");
+							typeof(OLECMDTEXT), "rgwz");
+						int nActualOffset = (int) Marshal.OffsetOf(
+							typeof(OLECMDTEXT), "cwActual");
 						
 						// The text is cut to leave room for the terminator. With cwBuf 10 and 15
 						// characters, 9 are copied, a NUL follows, and cwActual becomes 10, which
 						// counts the NUL.
 						int nOutL =
 						Math.Min((int)ctext.cwBuf - 1, cOut.Length);
-                      	Marshal.Copy(cOut, 0, (IntPtr)((long)pCmdText + nTextOffset), nOutL);
-                      	Marshal.WriteInt16((IntPtr)((long)pCmdText + nTextOffset + nOutL*2), (char)'\0');
-                      	Marshal.WriteInt32((IntPtr)((long)pCmdText + nActualOffset), nOutL + 1);
+						Marshal.Copy(cOut, 0, pCmdText + nTextOffset, nOutL);
+						Marshal.WriteInt16(pCmdText + nTextOffset + nOutL*2, '\0');
+						Marshal.WriteInt32(pCmdText + nActualOffset, nOutL + 1);
 					}
 					break;
 					default:
 						ctext.cwActual = 0;
 						ctext.rgwz = '\0';
-						Marshal.WriteInt32((IntPtr)((long)pCmdText + (int) Marshal.OffsetOf(typeof(OLECMDTEXT), "cwActual")), (int) ctext.cwActual);
-						Marshal.WriteInt16((IntPtr)((long)pCmdText + (int) Marshal.OffsetOf(typeof(OLECMDTEXT), "rgwz")), ctext.rgwz);
+						Marshal.WriteInt32(pCmdText + (int) Marshal.OffsetOf(typeof(OLECMDTEXT), "cwActual"), (int) ctext.cwActual);
+						Marshal.WriteInt16(pCmdText + (int) Marshal.OffsetOf(typeof(OLECMDTEXT), "rgwz"), ctext.rgwz);
 						break;
 					}
 				}
@@ -819,12 +817,10 @@ namespace EDCSender
 			switch(nCmdID)
 			{
 			case EDCID_BASE_HELP:
-				object sHelp;
 				if(m_form != null)
 				{
 					// The help file sits beside this module in a folder named after the form's
 					// language, such as English\EDCHelp.chm. The topic is a fixed anchor.
-					sHelp = "sns.htm#BABBCJGF";
 					string sLang = m_form.GetLang();
 					if(sLang == null || sLang.Length == 0)
 					{
@@ -832,7 +828,7 @@ namespace EDCSender
 					}
 					Help.ShowHelp(m_form, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(
 						typeof(CEDCSender).Assembly.Location), sLang +"\\EDCHelp.chm"),
-						HelpNavigator.Topic, sHelp); 
+						HelpNavigator.Topic, "sns.htm#BABBCJGF");
 				}
 				break;
 			case EDCID_BASE_FUNC1:
