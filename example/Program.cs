@@ -73,8 +73,8 @@ namespace EDCSender.Example
 			OLECMDTEXT ctext = new OLECMDTEXT();
 			ctext.cmdtextf = nTextFlags;
 			ctext.cwBuf = cwBuf;
-			int wotR = (int) Marshal.OffsetOf(typeof(OLECMDTEXT), "rgwz");
-			IntPtr pText = Marshal.AllocHGlobal(wotR + (int) cwBuf * 2);
+			int nTextOffset = (int) Marshal.OffsetOf(typeof(OLECMDTEXT), "rgwz");
+			IntPtr pText = Marshal.AllocHGlobal(nTextOffset + (int) cwBuf * 2);
 			try
 			{
 				Marshal.StructureToPtr(ctext, pText, false);
@@ -83,7 +83,7 @@ namespace EDCSender.Example
 				plugin.QueryStatus(ref guid, 1, prgCmds, pText);
 				ctext = (OLECMDTEXT) Marshal.PtrToStructure(pText, typeof(OLECMDTEXT));
 				cwActual = ctext.cwActual;
-				return Marshal.PtrToStringUni((IntPtr) ((long) pText + wotR));
+				return Marshal.PtrToStringUni(pText + nTextOffset);
 			}
 			finally
 			{
