@@ -745,8 +745,7 @@ namespace EDCSender
 					default:
 						ctext.cwActual = 0;
 						ctext.rgwz = '\0';
-						Marshal.WriteInt32(pCmdText + (int) Marshal.OffsetOf(typeof(OLECMDTEXT), "cwActual"), (int) ctext.cwActual);
-						Marshal.WriteInt16(pCmdText + (int) Marshal.OffsetOf(typeof(OLECMDTEXT), "rgwz"), ctext.rgwz);
+						Marshal.StructureToPtr(ctext, pCmdText, false);
 						break;
 					}
 				}
